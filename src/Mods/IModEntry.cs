@@ -1,0 +1,10 @@
+using Godot;
+
+namespace Mods;
+
+public interface IModEntry
+{
+    public void InitAsClient();
+
+    public void InitAsServer();
+}

@@ -1,0 +1,11 @@
+using Godot;
+
+namespace Utils;
+
+public class NodeProxy
+{
+    public static void Create(Node node, Utils.INodeProxy proxy)
+    {
+        node.GetType()?.GetMethod("InitProxy")?.Invoke(node, new object[] { proxy });
+    }
+}
