@@ -24,7 +24,7 @@ public class TestRunner : IModule
         {
             if (arg.StartsWith("--run-tests"))
             {
-                RunTestCases();
+                RunTestCases(arg.StartsWith("--run-tests=") ? arg["--run-tests=".Length..] : null);
             }
         }
 
