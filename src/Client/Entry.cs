@@ -1,5 +1,6 @@
 using Godot;
 using Modules;
+using Network;
 using Utils;
 
 namespace Client;
@@ -10,6 +11,7 @@ namespace Client;
 public partial class Entry : SceneTree
 {
     public EntryProxy Proxy { get; } = new();
+    public NetworkProxy? Network { get; private set; }
 
     public override void _Initialize()
     {
@@ -19,6 +21,12 @@ public partial class Entry : SceneTree
             args[pair[0]] = pair[1];
 
         Proxy.Init(this, args);
+
+        if (args.TryGetValue("server", out var server) && args.TryGetValue("port", out var port))
+        {
+            Network = new NetworkProxy();
+            Network.StartClient(server, int.Parse(port));
+        }
 
         ModuleManager.InitModules(userArgs);
     }
