@@ -46,25 +46,27 @@ public class EntryTests
     }
 
     [Fact]
-    public void RunTestsRunsEveryInGameTest()
+    public async Task RunTestsRunsEveryInGameTest()
     {
         using var logs = new Logs();
+        // The in-game tests race 200 ms against 250 ms timers; the test host's blocked threads must not delay them.
+        ThreadPool.SetMinThreads(8, 8);
         Game.Start(new Entry(), "--run-tests");
 
-        Assert.True(logs.WaitFor("Excuted"));
+        Assert.True(await logs.WaitFor("Excuted"));
         Assert.Contains("Current available topic options:", logs.Lines);
-        Assert.Contains("Excuted 7 tests, passed:7, failed:0", logs.Lines);
+        Assert.Equal("Excuted 7 tests, passed:7, failed:0", logs.Lines.Single(e => e.StartsWith("Excuted")));
     }
 
     [Fact]
-    public void RunTestsWithATopicRunsOnlyItsTests()
+    public async Task RunTestsWithATopicRunsOnlyItsTests()
     {
         using var logs = new Logs();
         Game.Start(new Entry(), "--run-tests=None");
 
-        Assert.True(logs.WaitFor("Excuted"));
+        Assert.True(await logs.WaitFor("Excuted"));
         Assert.DoesNotContain("Current available topic options:", logs.Lines);
-        Assert.Contains("Excuted 0 tests, passed:0, failed:0", logs.Lines);
+        Assert.Equal("Excuted 0 tests, passed:0, failed:0", logs.Lines.Single(e => e.StartsWith("Excuted")));
     }
 }
 

@@ -29,7 +29,13 @@ sealed class Logs : IDisposable
 
     public List<string> Lines { get { lock (lines) return new(lines); } }
 
-    public bool WaitFor(string prefix) => SpinWait.SpinUntil(() => Lines.Any(e => e.StartsWith(prefix)), 30000);
+    // Awaits, not blocks, so that the thread pool stays free for the in-game tests' timers.
+    public async Task<bool> WaitFor(string prefix)
+    {
+        for (var i = 0; i < 600 && !Lines.Any(e => e.StartsWith(prefix)); i++)
+            await Task.Delay(50);
+        return Lines.Any(e => e.StartsWith(prefix));
+    }
 
     public void Dispose() => Event.Unsubscribe(ERootEvent.LogMessage, handler);
 }
