@@ -77,7 +77,7 @@ public static class Extensions
     public static T? Last<T>(this IEnumerable<T> list)
     {
         var enumerator = list.GetEnumerator();
-        T last = enumerator.Current;
+        T? last = default;
         while (enumerator.MoveNext())
         {
             last = enumerator.Current;
