@@ -89,8 +89,8 @@ public class HelperTests : InFolder
     [Fact]
     public void SavedJsonReadsBack()
     {
-        Helper.SaveJson("saved.json", """[["a.pck","1"]]""");
-        Assert.Equal([["a.pck", "1"]], Helper.GetSavedJson<string[][]>("saved.json"));
+        Helper.SaveJson("saved.json", """[["é.pck","1"]]""");
+        Assert.Equal([["é.pck", "1"]], Helper.GetSavedJson<string[][]>("saved.json"));
         Assert.Null(Helper.GetSavedJson<string[][]>("missing.json"));
     }
 

@@ -76,7 +76,7 @@ public static class Extensions
 
     public static T? Last<T>(this IEnumerable<T> list)
     {
-        var enumerator = list.GetEnumerator();
+        using var enumerator = list.GetEnumerator();
         T? last = default;
         while (enumerator.MoveNext())
         {

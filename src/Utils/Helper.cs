@@ -84,7 +84,7 @@ public static class Helper
     public static void SaveJson(string address, string json)
     {
         using var fs = new FileStream(address, FileMode.Create);
-        fs.Write(Encoding.ASCII.GetBytes(json));
+        fs.Write(Encoding.UTF8.GetBytes(json));
         fs.Close();
     }
 }
