@@ -107,9 +107,9 @@ public static class Extensions
     public static IEnumerable<MethodInfo> GetMethodsWithAttribute<T>(this Assembly assembly)
          where T : Attribute
     {
-        foreach (var d in assembly.GetTypes())
+        foreach (var type in assembly.GetTypes())
         {
-            foreach (var m in d.GetMethods())
+            foreach (var m in type.GetMethods())
             {
                 if (m.GetCustomAttributes<T>().Any())
                     yield return m;

@@ -38,15 +38,15 @@ public class TestRunner : IModule
 
     private static async Task RunTestCases(string? topic = null)
     {
-        Assembly ass = Assembly.GetExecutingAssembly();
-        var methods = ass.GetMethodsWithAttribute<TestCaseAttribute>();
+        Assembly assembly = Assembly.GetExecutingAssembly();
+        var methods = assembly.GetMethodsWithAttribute<TestCaseAttribute>();
 
         AddLog("Running " + (topic ?? "All") + " Tests....");
 
         if (topic == null)
         {
             IEnumerable<string?> topics =
-                ass.GetTypesWithAttribute<TestTopicAttribute>().Map(
+                assembly.GetTypesWithAttribute<TestTopicAttribute>().Map(
                     e => e.GetCustomAttribute<TestTopicAttribute>()?.Topic);
 
             AddLog("Current available topic options:");
@@ -72,8 +72,8 @@ public class TestRunner : IModule
             {
                 if (method.ReturnType == typeof(bool))
                 {
-                    var invoke = method.Invoke(null, []);
-                    var isPassed = invoke != null && invoke.Equals(true);
+                    var result = method.Invoke(null, []);
+                    var isPassed = result != null && result.Equals(true);
                     watch.Stop();
                     var elapsed = watch.ElapsedMilliseconds;
                     AddLog($"{method.Name}, {(isPassed ? "passed" : "failed")}, cost: {elapsed}ms");
