@@ -64,7 +64,7 @@ public static class Helper
             fs.Write(d);
             fs.Close();
         }
-        return System.Text.Json.JsonSerializer.Deserialize<T>(d);
+        return JsonSerializer.Deserialize<T>(d);
     }
 
     public static byte[]? GetLocalFile(string address)
@@ -78,7 +78,7 @@ public static class Helper
     {
         if (GetLocalFile(address) == null)
             return default;
-        return System.Text.Json.JsonSerializer.Deserialize<T>(GetLocalFile(address)!);
+        return JsonSerializer.Deserialize<T>(GetLocalFile(address)!);
     }
 
     public static void SaveJson(string address, string json)

@@ -4,8 +4,8 @@ namespace Utils;
 
 public class NodeProxy
 {
-    public static void Create(Node node, Utils.INodeProxy proxy)
+    public static void Create(Node node, INodeProxy proxy)
     {
-        node.GetType()?.GetMethod("InitProxy")?.Invoke(node, new object[] { proxy });
+        node.GetType().GetMethod("InitProxy")?.Invoke(node, new object[] { proxy });
     }
 }
