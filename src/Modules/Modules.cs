@@ -55,11 +55,7 @@ public class ModuleManager
             }
 
             Modules.Add(ins);
-
-            if (ret)
-            {
-                ins.PostInit();
-            }
+            ins.PostInit();
         }
 
         return true;
