@@ -79,17 +79,16 @@ sealed class Cdn : IDisposable
     public void Dispose() => listener.Close();
 }
 
-// A test's own folder as the current one, with or without the "template" feature.
+// A test's own folder as the current one, with the "template" feature of an exported build.
 public class InFolder : IDisposable
 {
     private readonly string previous = Directory.GetCurrentDirectory();
     protected readonly string Folder = Directory.CreateTempSubdirectory().FullName;
 
-    public InFolder(bool template = true)
+    public InFolder()
     {
         Directory.SetCurrentDirectory(Folder);
-        if (template)
-            OS.Features.Add("template");
+        OS.Features.Add("template");
     }
 
     public virtual void Dispose()

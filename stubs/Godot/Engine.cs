@@ -24,7 +24,7 @@ public static class ProjectSettings
     public static string GlobalizePath(string path) =>
         path.StartsWith("user://")
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "godot-stub", path[7..])
-            : path.StartsWith("res://") ? Path.Combine(Directory.GetCurrentDirectory(), path[6..]) : path;
+            : path;
 
     public static bool LoadResourcePack(string path) => File.Exists(path);
 }

@@ -34,8 +34,6 @@ public class Node : GodotObject
 
     public void QueueFree() => parent?.RemoveChild(this);
 
-    public Node GetParent() => parent!;
-
     public List<Node> GetChildren() => new(children);
 
     public virtual void _EnterTree() { }
